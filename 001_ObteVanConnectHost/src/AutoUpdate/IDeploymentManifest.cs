@@ -1,0 +1,9 @@
+namespace ObteVan.Connect.Host.AutoUpdate
+{
+    using System.Collections.Generic;
+
+    public interface IDeploymentManifest
+    {
+        ICollection<FileInfo> Files { get; }
+    }
+}

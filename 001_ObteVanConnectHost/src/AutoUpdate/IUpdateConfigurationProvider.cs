@@ -1,0 +1,7 @@
+namespace ObteVan.Connect.Host.AutoUpdate
+{
+    public interface IUpdateConfigurationProvider
+    {
+        UpdateConfiguration Provide();
+    }
+}

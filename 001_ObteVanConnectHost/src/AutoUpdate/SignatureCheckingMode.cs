@@ -1,0 +1,9 @@
+namespace ObteVan.Connect.Host.AutoUpdate
+{
+    public enum SignatureCheckingMode
+    {
+        Disabled,
+        Warning,
+        Blocking
+    }
+}

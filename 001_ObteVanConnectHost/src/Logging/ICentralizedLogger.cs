@@ -1,0 +1,7 @@
+namespace ObteVan.Connect.Host.Logging
+{
+    public interface ICentralizedLogger
+    {
+        void LogError(string message);
+    }
+}
