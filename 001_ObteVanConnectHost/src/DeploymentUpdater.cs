@@ -264,7 +264,7 @@ namespace ObteVan.Connect.Host
             var host = Path.Combine(binDirectory, "App.config");
             var appConfig = Path.Combine(temporaryDirectory, "App.config");
             var configFile = new ExeConfigurationFileMap { ExeConfigFilename = host };
-            Configuration config = null;
+            System.Configuration.Configuration config = null;
 
             try
             {
@@ -318,7 +318,7 @@ namespace ObteVan.Connect.Host
 
         private string GetUpdateLocation()
         {
-            var autoUpdateLocation = _cache.GetValue(AutoUpdateLocationCacheKeyName);
+            var autoUpdateLocation = _cache.GetValue<string>(AutoUpdateLocationCacheKeyName);
 
             // Only try to read the endpoint if config is not cached OR cache entry has expired.
             if (string.IsNullOrWhiteSpace(autoUpdateLocation))

@@ -74,7 +74,10 @@ namespace ObteVan.Connect.Host
 
         public void Stop()
         {
-            _featureLoaderAppDomainHelper?.Stop();
+            if (_featureLoaderAppDomainHelper != null)
+            {
+                _featureLoaderAppDomainHelper.Stop();
+            }
 
             // The loader is stopped first, because unloading the domain does not call its Stop.
             if (_runnableAppDomain != null)

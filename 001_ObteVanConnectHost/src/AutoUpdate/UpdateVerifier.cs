@@ -6,7 +6,6 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography.Xml;
 using System.Xml;
-using Galtarix.AutoUpdate;
 
 namespace ObteVan.Connect.Host.AutoUpdate
 {
