@@ -146,7 +146,6 @@ class Handler(http.server.BaseHTTPRequestHandler):
 def start(mode):
     make_certificate("tls", HOST)
     trust_tls_certificate()
-    make_certificate("sign", "ObteVan update signing")
     publish("1.0.0.0")
     write_update_configuration(mode)
     server = http.server.ThreadingHTTPServer(("127.0.0.1", 443), Handler)
@@ -161,8 +160,9 @@ if __name__ == "__main__":
     os.makedirs(DATA, exist_ok=True)
     command = sys.argv[1:2]
     modes = {"blocking": "Blocking", "warning": "Warning", "disabled": "Disabled", "old": "old"}
-    if command == ["start"] and len(sys.argv) <= 3 and (sys.argv[2:3] or ["Blocking"])[0].lower() in modes:
-        start(modes[(sys.argv[2:3] or ["Blocking"])[0].lower()])
+    mode = (sys.argv[2:3] or ["Blocking"])[0].lower()
+    if command == ["start"] and len(sys.argv) <= 3 and mode in modes:
+        start(modes[mode])
     elif command == ["publish"] and len(sys.argv) in (3, 4):
         publish(sys.argv[2], (sys.argv[3:4] or [None])[0])
     else:
