@@ -47,11 +47,16 @@ namespace ObteVan.Connect.Host.Tests
         /// <summary>Mode "old" writes the old form, with Value only.</summary>
         public void WriteUpdateConfiguration(string mode)
         {
-            Directory.CreateDirectory(Path.Combine(Root, "api"));
-            File.WriteAllText(Path.Combine(Root, "api", "autoupdate"), mode == "old"
+            WriteUpdateConfigurationXml(mode == "old"
                 ? $"<UpdateConfiguration><Value>{Location}</Value></UpdateConfiguration>"
                 : $"<UpdateConfiguration><Location>{Location}</Location><SignatureCheckingMode>{mode}</SignatureCheckingMode>"
                   + $"<PublicKeyBase64EncodedPrimary>{Convert.ToBase64String(Signer.RawData)}</PublicKeyBase64EncodedPrimary></UpdateConfiguration>");
+        }
+
+        public void WriteUpdateConfigurationXml(string xml)
+        {
+            Directory.CreateDirectory(Path.Combine(Root, "api"));
+            File.WriteAllText(Path.Combine(Root, "api", "autoupdate"), xml);
         }
 
         /// <summary>

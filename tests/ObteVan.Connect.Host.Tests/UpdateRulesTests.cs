@@ -20,8 +20,7 @@ namespace ObteVan.Connect.Host.Tests
         [InlineData("<UpdateConfiguration><Location>", "An error occurred when trying to parse the auto-update information XML")]
         public void TheProviderRefusesAnIncompleteUpdateConfiguration(string xml, string reason)
         {
-            Directory.CreateDirectory(Path.Combine(_server.Root, "api"));
-            File.WriteAllText(Path.Combine(_server.Root, "api", "autoupdate"), xml);
+            _server.WriteUpdateConfigurationXml(xml);
             var ex = Assert.Throws<ApplicationException>(() => new UpdateConfigurationProvider(_server, _configuration).Provide());
             Assert.StartsWith("An error occurred when trying to retrieve auto-update information from the endpoint", ex.Message);
             Assert.Contains(reason, ex.Message);
