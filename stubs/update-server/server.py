@@ -55,6 +55,8 @@ def make_certificate(name, common_name):
 
 def trust_tls_certificate():
     # update-ca-certificates runs cert-sync, which fills Mono's trust store from the system bundle.
+    # When the certificate replaced one with the same subject, that first cert-sync only removes the
+    # old one from Mono's store, so cert-sync runs once more to add the new one.
     target = "/usr/local/share/ca-certificates/" + HOST + ".crt"
     with open(data("tls.crt"), "rb") as source:
         certificate = source.read()
@@ -62,6 +64,7 @@ def trust_tls_certificate():
         with open(target, "wb") as output:
             output.write(certificate)
         run("update-ca-certificates")
+        run("cert-sync", "/etc/ssl/certs/ca-certificates.crt")
     with open("/etc/hosts") as hosts:
         if any(HOST in line.split() for line in hosts if not line.startswith("#")):
             return
