@@ -2,6 +2,7 @@ using System;
 using System.Configuration;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Xml.Linq;
 using ErrorResources = ObteVan.Connect.Host.LocalizeResources.ErrorResources;
@@ -157,6 +158,12 @@ namespace ObteVan.Connect.Host
             {
                 foreach (string file in manifest.Files)
                 {
+                    // A name with a folder part would place the file outside the temporary folder.
+                    if (file != Path.GetFileName(file))
+                    {
+                        return false;
+                    }
+
                     var fileLocation = Path.Combine(temporaryDirectory, file);
                     if (File.Exists(fileLocation))
                     {
@@ -185,10 +192,15 @@ namespace ObteVan.Connect.Host
 
                 var checker = new SignatureChecker();
 
-                if (!checker.IsFileSignedBy(featureLoaderDllPath, "obtevan", true))
+                // Every library and executable, the feature loader among them, must be signed.
+                foreach (var binaryPath in Directory.GetFiles(temporaryDirectory).Where(f =>
+                    f.EndsWith(".dll", StringComparison.OrdinalIgnoreCase) || f.EndsWith(".exe", StringComparison.OrdinalIgnoreCase)))
                 {
-                    Logger.LogEvent(false, $@"The file {featureLoaderDllPath} was not properly signed.");
-                    return false;
+                    if (!checker.IsFileSignedBy(binaryPath, "obtevan", true))
+                    {
+                        Logger.LogEvent(false, $@"The file {binaryPath} was not properly signed.");
+                        return false;
+                    }
                 }
 
                 var deploymentManifestFile = _configuration.GetDeploymentManifestFile();

@@ -50,13 +50,13 @@ namespace ObteVan.Connect.Host
                 _featureLoaderAppDomainHelper.Validate();
                 _featureLoaderAppDomainHelper.Start();
             }
-            catch (FileNotFoundException ex)
+            catch (Exception ex)
             {
-                Logger.LogEvent(true, ErrorResources.UableToStartServiceUrlOrFile + " " + ex.Message + ex.StackTrace);
-                throw;
-            }
-            catch (Exception)
-            {
+                if (ex is FileNotFoundException)
+                {
+                    Logger.LogEvent(true, ErrorResources.UableToStartServiceUrlOrFile + " " + ex.Message + ex.StackTrace);
+                }
+
                 // Unload errors are swallowed so that the original exception is the one rethrown.
                 try
                 {

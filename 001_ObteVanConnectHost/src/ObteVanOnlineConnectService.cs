@@ -159,8 +159,9 @@ namespace ObteVan.Connect.Host
         {
             lock (_syncRoot)
             {
-                // Null means initial startup has not happened yet. A restart before that is
-                // dropped, and the initial start reads the current configuration anyway.
+                // Null means initial startup has not happened yet, or the engine was stopped. A
+                // restart before startup is dropped, and the initial start reads the current
+                // configuration anyway.
                 if (_executionEngine == null)
                 {
                     return;
@@ -178,15 +179,17 @@ namespace ObteVan.Connect.Host
                 if (_executionEngine != null)
                 {
                     _executionEngine.Stop();
+                    _executionEngine = null;
                 }
             }
         }
 
         protected override void OnStop()
         {
-            // The updater stops first so it cannot install an upgrade and restart the engine
-            // during shutdown.
+            // The updater and the watcher stop first so they cannot restart the engine during
+            // shutdown.
             StopSoftwareUpdater();
+            _configFileWatcher?.Dispose();
             StopExecutionEngine();
         }
 

@@ -29,8 +29,10 @@ namespace ObteVan.Connect.Host
         protected override void OnCommitted(System.Collections.IDictionary savedState)
         {
             // The name must match the ServiceName set in InitializeComponent.
-            var sc = new ServiceController("ObteVanOnlineConnect");
-            sc.Start();
+            using (var sc = new ServiceController("ObteVanOnlineConnect"))
+            {
+                sc.Start();
+            }
         }
 
     }

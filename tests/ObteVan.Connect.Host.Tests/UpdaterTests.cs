@@ -1,14 +1,17 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Runtime.Caching;
+using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using System.Xml.Linq;
 using ObteVan.Connect.Host.AutoUpdate;
 using ObteVan.Connect.Host.Caching;
 using ObteVan.Connect.Host.LocalizeResources;
 using ObteVan.Connect.Host.Logging;
+using ObteVan.Connect.Host.Signing;
 using Xunit;
 
 namespace ObteVan.Connect.Host.Tests
@@ -56,6 +59,36 @@ namespace ObteVan.Connect.Host.Tests
             var updater = CreateUpdater();
             updater.SoftAbort();
             updater.Run();
+        }
+
+        /// <summary>The same for the older updater, which reads the old form of the update configuration.</summary>
+        private void RunOneOldCheck()
+        {
+            var updater = new Host.DeploymentUpdater(_server, new Cache(), _configuration);
+            updater.SoftAbort();
+            updater.Run();
+        }
+
+        /// <summary>Serves an unsigned manifest of 1.0.0.0 that lists the given file names.</summary>
+        private void ServeManifest(params string[] names)
+        {
+            var deployment = Directory.CreateDirectory(Path.Combine(_server.Root, "deployment")).FullName;
+            var files = string.Concat(names.Select(n => $"<file name=\"{n}\"/>"));
+            File.WriteAllText(Path.Combine(deployment, "Deployment.manifest"), $"<deployment version=\"1.0.0.0\"><files>{files}</files></deployment>");
+        }
+
+        /// <summary>Authenticode-signs a copy of the feature loader stand-in with the test signing certificate.</summary>
+        private static void SignFeatureLoader(string output)
+        {
+            var pfx = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TestData", "signing.pfx");
+            var input = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ObteVan.Connect.FeatureLoader.dll");
+            var arguments = $"sign -pkcs12 \"{pfx}\" -pass \"\" -h sha256 -in \"{input}\" -out \"{output}\"";
+            using (var osslsigncode = Process.Start(new ProcessStartInfo("osslsigncode", arguments) { UseShellExecute = false, RedirectStandardOutput = true }))
+            {
+                osslsigncode.StandardOutput.ReadToEnd();
+                osslsigncode.WaitForExit();
+                Assert.Equal(0, osslsigncode.ExitCode);
+            }
         }
 
         private string InstalledModule => File.ReadAllText(Path.Combine(_configuration.GetBinDirectory(), "module.dll"));
@@ -131,6 +164,79 @@ namespace ObteVan.Connect.Host.Tests
             RunOneCheck();
             Assert.Equal("1.0.0.0", InstalledVersion);
             Assert.Equal(1, _started);
+        }
+
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void AManifestFileNameWithAFolderPartWritesNothingOutsideTheDownloadFolder(bool currentUpdater)
+        {
+            var outside = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            File.WriteAllText(outside, "kept");
+            // Below /deployment/, ../NAME is the server's /NAME.
+            File.WriteAllText(Path.Combine(_server.Root, Path.GetFileName(outside)), "downloaded");
+            _server.WriteUpdateConfiguration(currentUpdater ? "Disabled" : "old");
+            ServeManifest("../" + Path.GetFileName(outside));
+
+            if (currentUpdater)
+            {
+                RunOneCheck();
+            }
+            else
+            {
+                RunOneOldCheck();
+            }
+            Assert.Equal("kept", File.ReadAllText(outside));
+            Assert.False(File.Exists(_configuration.GetDeploymentManifestFile()));
+        }
+
+        /// <summary>
+        /// The older updater installs a deployment only when each library carries an intact
+        /// Authenticode signature, from a trusted certificate whose name starts with the vendor's.
+        /// </summary>
+        [Theory]
+        [InlineData(null, true)]
+        [InlineData("unsigned module", false)]
+        [InlineData("tampered loader", false)]
+        public void TheOldUpdaterInstallsOnlyLibrariesSignedByTheVendor(string fault, bool installed)
+        {
+            _server.WriteUpdateConfiguration("old");
+            ServeManifest("ObteVan.Connect.FeatureLoader.dll", "module.dll");
+            var loader = Path.Combine(_server.Root, "deployment", "ObteVan.Connect.FeatureLoader.dll");
+            var module = Path.Combine(_server.Root, "deployment", "module.dll");
+            SignFeatureLoader(loader);
+            if (fault == "unsigned module")
+            {
+                File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ObteVan.Connect.FeatureLoader.dll"), module);
+            }
+            else
+            {
+                SignFeatureLoader(module);
+            }
+            if (fault == "tampered loader")
+            {
+                var bytes = File.ReadAllBytes(loader);
+                bytes[1024] ^= 1;
+                File.WriteAllBytes(loader, bytes);
+            }
+
+            using (var trusted = new X509Store(StoreName.Root, StoreLocation.CurrentUser))
+            {
+                trusted.Open(OpenFlags.ReadWrite);
+                trusted.Add(UpdateServerFolder.Signer);
+                try
+                {
+                    RunOneOldCheck();
+                    // The signer is "ObteVan test signing": a name it only starts with matches only where that is allowed.
+                    Assert.False(new SignatureChecker().IsFileSignedBy(module, "obtevan"));
+                }
+                finally
+                {
+                    trusted.Remove(UpdateServerFolder.Signer);
+                }
+            }
+            Assert.Equal(installed, File.Exists(_configuration.GetDeploymentManifestFile()));
+            Assert.Equal(installed, File.Exists(Path.Combine(_configuration.GetBinDirectory(), "module.dll")));
         }
 
         [Fact]

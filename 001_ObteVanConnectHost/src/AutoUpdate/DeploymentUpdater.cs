@@ -184,6 +184,11 @@ namespace ObteVan.Connect.Host.AutoUpdate
                 foreach (FileInfo fileInfo in manifest.Files)
                 {
                     string fileName = fileInfo.Name;
+                    // A name with a folder part would place the file outside the temporary directory.
+                    if (fileName != Path.GetFileName(fileName))
+                    {
+                        return false;
+                    }
 
                     string tempFilePath = Path.Combine(temporaryDirectory, fileName);
                     if (File.Exists(tempFilePath))
