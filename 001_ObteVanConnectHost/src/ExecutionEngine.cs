@@ -54,7 +54,7 @@ namespace ObteVan.Connect.Host
             {
                 if (ex is FileNotFoundException)
                 {
-                    Logger.LogEvent(true, ErrorResources.UableToStartServiceUrlOrFile + " " + ex.Message + ex.StackTrace);
+                    Logger.LogEvent(true, ErrorResources.UnableToStartServiceUrlOrFile + " " + ex.Message + ex.StackTrace);
                 }
 
                 // Unload errors are swallowed so that the original exception is the one rethrown.

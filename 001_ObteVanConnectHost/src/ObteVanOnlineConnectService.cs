@@ -76,7 +76,7 @@ namespace ObteVan.Connect.Host
             // PerformInitialStartup runs on whichever thread raises Started.
             _softwareUpdater.Started += PerformInitialStartup;
 
-            _updaterThread = new Thread((ThreadStart)_softwareUpdater.Run);
+            _updaterThread = new Thread(_softwareUpdater.Run);
 
             _updaterThread.Start();
         }

@@ -6,13 +6,13 @@ namespace ObteVan.Connect.Host
     {
         public static XmlDocument LoadXmlFromFile(string xmlFilePath)
         {
-            XmlDocument xmlDocue = new XmlDocument();
+            XmlDocument xmlDocument = new XmlDocument();
 
             // The reader is disposed after Load, so the file handle is released before returning.
             using (var reader = XmlReader.Create(xmlFilePath))
-                xmlDocue.Load(reader);
+                xmlDocument.Load(reader);
 
-            return xmlDocue;
+            return xmlDocument;
         }
 
     }

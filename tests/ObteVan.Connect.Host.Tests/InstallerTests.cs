@@ -10,7 +10,7 @@ namespace ObteVan.Connect.Host.Tests
     {
         private sealed class Installer : ServiceInstaller
         {
-            public void BeforeInstall() => OnBeforeInstall(new Hashtable());
+            public void RunBeforeInstall() => OnBeforeInstall(new Hashtable());
         }
 
         [Fact]
@@ -19,7 +19,7 @@ namespace ObteVan.Connect.Host.Tests
             Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + Path.Combine(Path.GetTempPath(), Path.GetRandomFileName()));
             try
             {
-                var ex = Assert.Throws<InstallException>(() => new Installer().BeforeInstall());
+                var ex = Assert.Throws<InstallException>(() => new Installer().RunBeforeInstall());
                 Assert.Contains("overwrite events when full", ex.Message);
             }
             finally

@@ -12,8 +12,8 @@ namespace ObteVan.Connect.Host.AutoUpdate
 {
     /// <summary>
     /// DeploymentUpdater checks for updates based on a remote ClickOnce manifest.  If an update is found, the
-    /// specified Deployment module is installed and UpdateEvents.OnUpgradeInstalled is fired.
-    /// UpdateEvents.OnStarted is always fired including in the event an update is found.  
+    /// specified Deployment module is installed and UpgradeInstalled is fired.
+    /// Started is always fired including in the event an update is found.  
     /// In the event the remote manifest cannot be found or there is a failure, a fault event is logged.
     /// </summary>
     internal class DeploymentUpdater
@@ -174,8 +174,7 @@ namespace ObteVan.Connect.Host.AutoUpdate
 
         private bool DownloadNewVersion(DeploymentManifest manifest, UpdateConfiguration updateConfiguration)
         {
-            string tempDir = Path.GetTempPath();
-            string temporaryDirectory = Path.Combine(tempDir, Guid.NewGuid().ToString());
+            string temporaryDirectory = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
 
             Directory.CreateDirectory(temporaryDirectory);
 

@@ -41,8 +41,8 @@ namespace ObteVan.Connect.Host.AutoUpdate
 
             try
             {
-                string jsonString = _httpDownloader.DownloadXmlText(endpointUri);
-                return ParseUpdateConfiguration(jsonString);
+                string updateConfigurationXml = _httpDownloader.DownloadXmlText(endpointUri);
+                return ParseUpdateConfiguration(updateConfigurationXml);
             }
             catch (Exception e)
             {
