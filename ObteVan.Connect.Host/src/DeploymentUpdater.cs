@@ -273,9 +273,9 @@ namespace ObteVan.Connect.Host
         /// <param name="temporaryDirectory">The path to the file App.config to be modified.</param>
         private void CopyAppConfigProxySettings(string binDirectory, string temporaryDirectory)
         {
-            var host = Path.Combine(binDirectory, "App.config");
-            var appConfig = Path.Combine(temporaryDirectory, "App.config");
-            var configFile = new ExeConfigurationFileMap { ExeConfigFilename = host };
+            var currentAppConfigPath = Path.Combine(binDirectory, "App.config");
+            var latestAppConfigPath = Path.Combine(temporaryDirectory, "App.config");
+            var configFile = new ExeConfigurationFileMap { ExeConfigFilename = currentAppConfigPath };
             System.Configuration.Configuration config = null;
 
             try
@@ -294,7 +294,7 @@ namespace ObteVan.Connect.Host
                 var netSectionGroup = (System.Net.Configuration.NetSectionGroup)sectionGroup;
                 if (netSectionGroup.DefaultProxy != null && netSectionGroup.DefaultProxy.UseDefaultCredentials)
                 {
-                    var newConfigFile = new ExeConfigurationFileMap { ExeConfigFilename = appConfig };
+                    var newConfigFile = new ExeConfigurationFileMap { ExeConfigFilename = latestAppConfigPath };
                     var newConfig = ConfigurationManager.OpenMappedExeConfiguration(newConfigFile, ConfigurationUserLevel.None);
 
                     var newSectionGroup = newConfig.GetSectionGroup("system.net");
